@@ -149,7 +149,7 @@ namespace KioskInstaller
             return Tuple.Create(count, bytes);
         }
 
-        private static string ToHex(byte[] bytes)
+        internal static string ToHex(byte[] bytes)
         {
             return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }

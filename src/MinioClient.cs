@@ -45,13 +45,13 @@ namespace KioskInstaller
                 + "&X-Amz-Expires=" + ((long)expires.TotalSeconds).ToString(CultureInfo.InvariantCulture)
                 + "&X-Amz-SignedHeaders=host";
             var canonicalRequest = "GET\n" + path + "\n" + query + "\nhost:" + _endpoint.Authority + "\n\nhost\nUNSIGNED-PAYLOAD";
-            var stringToSign = "AWS4-HMAC-SHA256\n" + amzDate + "\n" + scope + "\n" + Hex(Sha256(canonicalRequest));
+            var stringToSign = "AWS4-HMAC-SHA256\n" + amzDate + "\n" + scope + "\n" + Downloader.ToHex(Sha256(canonicalRequest));
 
             var key = Hmac(Encoding.UTF8.GetBytes("AWS4" + _secretKey), day);
             key = Hmac(key, Region);
             key = Hmac(key, Service);
             key = Hmac(key, "aws4_request");
-            var signature = Hex(Hmac(key, stringToSign));
+            var signature = Downloader.ToHex(Hmac(key, stringToSign));
 
             return _endpoint.Scheme + "://" + _endpoint.Authority + path + "?" + query + "&X-Amz-Signature=" + signature;
         }
@@ -81,11 +81,6 @@ namespace KioskInstaller
         {
             using (var hmac = new HMACSHA256(key))
                 return hmac.ComputeHash(Encoding.UTF8.GetBytes(value));
-        }
-
-        private static string Hex(byte[] bytes)
-        {
-            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }
     }
 }
