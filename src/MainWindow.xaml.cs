@@ -347,7 +347,7 @@ namespace KioskInstaller
             }
             finally
             {
-                DownloadApkButton.IsEnabled = true;
+                DownloadApkButton.IsEnabled = RefreshLinkButton.IsEnabled;   // ShowAndroid sets both for the version chosen now
             }
         }
 
