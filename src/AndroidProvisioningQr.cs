@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows.Media.Imaging;
-using KioskInstaller;
 using QRCoder;
 
 namespace KioskInstaller
